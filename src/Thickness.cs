@@ -1,0 +1,3 @@
+namespace Snapy;
+
+internal enum Thickness { Thin, Medium, Thick }
