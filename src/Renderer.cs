@@ -42,8 +42,7 @@ internal static class Renderer
         return [tip, new(back.X - uy * len * .6f, back.Y + ux * len * .6f), new(back.X + uy * len * .6f, back.Y - ux * len * .6f)];
     }
 
-    // The centre of a text or number, and its rectangle: the text's own size, plus the padding
-    // of its box, or the circle of a number.
+    // Centred on the mark's point: the text with the padding of its box, or the circle of a number.
     private static RectangleF TextRect(Annotation a, float s)
     {
         var c = a.Points[0];
@@ -78,7 +77,7 @@ internal static class Renderer
                     if (line.Length == 1) line = [line[0], line[0]];
                     if (a.Tool == Tool.Arrow && Head(a, pxScale) is { } head)
                     {
-                        // The line stops inside the head, so its round end does not blunt the tip.
+                        // The line stops halfway into the head, so its round end does not blunt the tip.
                         line[^1] = new((head[1].X + head[2].X + head[0].X * 2) / 4, (head[1].Y + head[2].Y + head[0].Y * 2) / 4);
                         g.FillPolygon(brush, head);
                     }

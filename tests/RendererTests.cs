@@ -28,8 +28,11 @@ public class RendererTests
         int ink = 0;
         for (int x = 0; x < b.Width; x++)
             for (int y = 0; y < b.Height; y++)
-                if (b.GetPixel(x, y).A > 0 && ++ink > 0)
-                    Assert.True(bounds.Contains(x, y), $"ink at {x},{y} outside {bounds}");
+            {
+                if (b.GetPixel(x, y).A == 0) continue;
+                ink++;
+                Assert.True(bounds.Contains(x, y), $"ink at {x},{y} outside {bounds}");
+            }
         Assert.True(ink > 0);
     }
 
