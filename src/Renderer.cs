@@ -23,8 +23,9 @@ internal static class Renderer
     // Black on light colours, white on dark ones.
     private static Color Contrast(Color c) => c.R * .299 + c.G * .587 + c.B * .114 > 150 ? Color.Black : Color.White;
 
+    // A highlighter is straight; a single point, a click without a drag, is a line of no length.
     private static PointF[] Line(Annotation a) =>
-        a.Tool == Tool.Highlighter ? [a.Points[0], a.Points[^1]] : [.. a.Points];
+        a.Tool == Tool.Highlighter || a.Points.Count == 1 ? [a.Points[0], a.Points[^1]] : [.. a.Points];
 
     /// <summary>
     /// The arrow head's tip, then its two back corners. Null while the arrow has no length, as
@@ -73,8 +74,6 @@ internal static class Renderer
             {
                 case Tool.Pen or Tool.Highlighter or Tool.Arrow:
                     var line = Line(a);
-                    // A single point, a click without a drag, is drawn as a dot.
-                    if (line.Length == 1) line = [line[0], line[0]];
                     if (a.Tool == Tool.Arrow && Head(a, pxScale) is { } head)
                     {
                         // The line stops halfway into the head, so its round end does not blunt the tip.
@@ -165,8 +164,7 @@ internal static class Renderer
         {
             case Tool.Pen or Tool.Highlighter or Tool.Arrow:
                 var line = Line(a);
-                return line.Length == 1 ? Stroke.Dist(p, line[0]) <= d
-                    : line.Zip(line.Skip(1)).Any(s => ToSegment(p, s.First, s.Second) <= d);
+                return line.Zip(line.Skip(1)).Any(s => ToSegment(p, s.First, s.Second) <= d);
             case Tool.Text or Tool.Number:
                 return RectangleF.Inflate(TextRect(a, pxScale), tolerance, tolerance).Contains(p);
             case Tool.Oval:
