@@ -401,7 +401,8 @@ internal sealed class Canvas : Control
                 });
                 break;
             default:
-                Checkpoint();
+                // Like Checkpoint, but the redo history is cleared only once the shape is kept.
+                undo.Push(Snap(items));
                 var a = new Annotation { Tool = Tool, Color = PenColor, Width = Width_ };
                 a.Points.Add(p);
                 // Freehand tools grow point by point. Other shapes keep exactly a start point and
@@ -502,10 +503,12 @@ internal sealed class Canvas : Control
                                        && Math.Max(it.Rect.Width, it.Rect.Height) * ViewScale < 4))
             {
                 items.Remove(it);
-                // This shape is dropped as too small, so the checkpoint pushed when it was started
-                // is removed too. That way a stray click leaves no undo step.
+                // This shape is dropped as too small, so the undo step pushed when it was started
+                // is removed too. That way a stray click leaves no undo step and keeps the redo
+                // history.
                 if (undo.Count > 0) undo.Pop();
             }
+            else redo.Clear();
         }
         creating = null;
         movingFrom = null;
@@ -556,6 +559,7 @@ internal sealed class Canvas : Control
         string text = editor.Text.Trim();
         Controls.Remove(editor);
         editor.Dispose();
+        editor.Font.Dispose(); // made in BeginText; the TextBox does not dispose it
         editor = null;
         if (editorReplacing is { } old)
         {
