@@ -13,7 +13,7 @@ internal sealed class Canvas : Control
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public Color PenColor { get; set; } = Color.White;
-    public Thickness Width_ = Thickness.Medium;
+    public Thickness PenWidth = Thickness.Medium;
     public Tool Tool;
     public bool TextBox;
     public bool Selecting { get; private set; }
@@ -198,7 +198,7 @@ internal sealed class Canvas : Control
             foreach (var a in items.Where(x => group.Contains(x.Id) && x.Tool != Tool.Blur))
             {
                 a.Color = PenColor;
-                a.Width = Width_;
+                a.Width = PenWidth;
                 if (a.Tool == Tool.Text) a.TextBox = TextBox;
             }
             Invalidate();
@@ -208,7 +208,7 @@ internal sealed class Canvas : Control
         if (t == null) return;
         Checkpoint();
         t.Color = PenColor;
-        t.Width = Width_;
+        t.Width = PenWidth;
         t.TextBox = TextBox;
         Invalidate();
     }
@@ -396,14 +396,14 @@ internal sealed class Canvas : Control
                 Checkpoint();
                 items.Add(new Annotation
                 {
-                    Tool = Tool.Number, Points = { p }, Color = PenColor, Width = Width_,
+                    Tool = Tool.Number, Points = { p }, Color = PenColor, Width = PenWidth,
                     Number = items.Where(x => x.Tool == Tool.Number).Select(x => x.Number).DefaultIfEmpty(0).Max() + 1
                 });
                 break;
             default:
                 // Like Checkpoint, but the redo history is cleared only once the shape is kept.
                 undo.Push(Snap(items));
-                var a = new Annotation { Tool = Tool, Color = PenColor, Width = Width_ };
+                var a = new Annotation { Tool = Tool, Color = PenColor, Width = PenWidth };
                 a.Points.Add(p);
                 // Freehand tools grow point by point. Other shapes keep exactly a start point and
                 // an end point, and the end point is updated while dragging.
@@ -527,7 +527,7 @@ internal sealed class Canvas : Control
     {
         editorAt = at;
         editorReplacing = old;
-        float fs = Renderer.FontSize(old?.Width ?? Width_, PxScale) * ViewScale;
+        float fs = Renderer.FontSize(old?.Width ?? PenWidth, PxScale) * ViewScale;
         editor = new TextBox
         {
             Text = old?.Text ?? "",
@@ -573,7 +573,7 @@ internal sealed class Canvas : Control
             Checkpoint();
             var a = new Annotation
             {
-                Tool = Tool.Text, Points = { editorAt }, Color = PenColor, Width = Width_,
+                Tool = Tool.Text, Points = { editorAt }, Color = PenColor, Width = PenWidth,
                 Text = text, TextBox = TextBox
             };
             items.Add(a);

@@ -44,8 +44,8 @@ internal sealed class Editor : Form
         };
         var width = new ToolStripComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         width.Items.AddRange([.. Enum.GetValues(typeof(Thickness)).Cast<object>()]);
-        width.SelectedItem = canvas.Width_;
-        width.SelectedIndexChanged += (_, _) => { canvas.Width_ = (Thickness)width.SelectedItem!; canvas.ApplyStyleToSelection(); };
+        width.SelectedItem = canvas.PenWidth;
+        width.SelectedIndexChanged += (_, _) => { canvas.PenWidth = (Thickness)width.SelectedItem!; canvas.ApplyStyleToSelection(); };
         var box = new ToolStripButton("Box") { CheckOnClick = true, Checked = canvas.TextBox };
         box.CheckedChanged += (_, _) => { canvas.TextBox = box.Checked; canvas.ApplyStyleToSelection(); };
         bar.Items.AddRange([colour, width, box]);

@@ -178,7 +178,7 @@ public class CanvasTests
         c.SetSelecting(true);
         Drag(c, 10, 10, 30, 30);
         c.PenColor = Color.Blue;
-        c.Width_ = Thickness.Thick;
+        c.PenWidth = Thickness.Thick;
         c.ApplyStyleToSelection();
         Assert.Equal(Color.Blue.ToArgb(), At(c, 20, 60).ToArgb());
         Assert.Equal(Color.Blue.ToArgb(), At(c, 23, 60).ToArgb());
