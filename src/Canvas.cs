@@ -456,7 +456,6 @@ internal sealed class Canvas : Control
                 {
                     Checkpoint();
                     pendingCheckpoint = false;
-                    a = items.First(a => a.Id == selected);
                 }
                 float dx = p.X - start.X, dy = p.Y - start.Y;
                 a.Points = a.Points.Select(q => new PointF(q.X + dx, q.Y + dy)).ToList();
